@@ -66,13 +66,13 @@ namespace UsbLogger.Diagnosis
             IsReading = true;
             try
             {
-                IntPtr hDrvice = FindDevice(vendor, product, null);
+                IntPtr hDevice = FindDevice(vendor, product, null);
 
                 byte[] pData = new byte[12];
-                bool bHReturn = SendHReadData(hDrvice, 0xE8, pData, pData.Length, 0x01002100);
+                bool bHReturn = SendHReadData(hDevice, 0xE8, pData, pData.Length, 0x01002100);
                 if (!bHReturn)
                 {
-                    CloseHandle(hDrvice);
+                    CloseHandle(hDevice);
                     MessageBox.Show("Read setting failed!", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
@@ -81,10 +81,10 @@ namespace UsbLogger.Diagnosis
 
 
                 pData = new byte[21];
-                bHReturn = SendHReadData(hDrvice, 0xC7, pData, pData.Length, 0x00003fc0);
+                bHReturn = SendHReadData(hDevice, 0xC7, pData, pData.Length, 0x00003fc0);
                 if (!bHReturn)
                 {
-                    CloseHandle(hDrvice);
+                    CloseHandle(hDevice);
                     MessageBox.Show("Read setting failed!", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
@@ -105,7 +105,7 @@ namespace UsbLogger.Diagnosis
                 string date4 = Convert.ToString(pData[19]);
                 string date5 = Convert.ToString(pData[20]);
                 txtDeviceDateTime.Text = Convert.ToDateTime(date0 + "/" + date1 + "/" + date2 + " " + date3 + ":" + date4 + ":" + date5).ToString("yyyy/MM/dd HH:mm:ss");
-                CloseHandle(hDrvice);
+                CloseHandle(hDevice);
             }
             catch (Exception)
             {
@@ -124,14 +124,14 @@ namespace UsbLogger.Diagnosis
             IsReading = true;
             try
             {
-                IntPtr hDrvice = FindDevice(vendor, product, null);
+                IntPtr hDevice = FindDevice(vendor, product, null);
 
                 byte[] pData = new byte[20];
-                bool bHReturn = SendHReadData(hDrvice, 0XE8, pData, pData.Length, 0x03000000);
+                bool bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x03000000);
                 string strHex2 = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
-                    CloseHandle(hDrvice);
+                    CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
@@ -147,11 +147,11 @@ namespace UsbLogger.Diagnosis
                 labattery.Content = String.Concat(d2 / 1000.0) ?? "";
 
                 pData = new byte[7];
-                 bHReturn = SendHReadData(hDrvice, 0XE8, pData, pData.Length, 0x00003a70);
+                 bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x00003a70);
                 strHex2 = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
-                    CloseHandle(hDrvice);
+                    CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
@@ -159,17 +159,17 @@ namespace UsbLogger.Diagnosis
 
 
                 pData = new byte[16];
-                bHReturn = SendHReadData(hDrvice, 0XE8, pData, pData.Length, 0x00003ff0);
+                bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x00003ff0);
                 strHex2 = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
-                    CloseHandle(hDrvice);
+                    CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 lab3f.Text = "0x" + strHex2;
 
-                CloseHandle(hDrvice);
+                CloseHandle(hDevice);
 
 
 
@@ -208,18 +208,18 @@ namespace UsbLogger.Diagnosis
 
                 int readLength = Convert.ToInt32(txtLength.Text);
 
-                IntPtr hDrvice = FindDevice(vendor, product, null);
+                IntPtr hDevice = FindDevice(vendor, product, null);
                 byte[] pData = new byte[readLength];
-                bool bHReturn = SendHReadData(hDrvice, 0XE8, pData, pData.Length, BytesToInt(ConvertBytes(addr0)));
+                bool bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, BytesToInt(ConvertBytes(addr0)));
                 string strHex2 = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
-                    CloseHandle(hDrvice);
+                    CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 txtRead.Text = "0x" + strHex2;
-                CloseHandle(hDrvice);
+                CloseHandle(hDevice);
             }
             catch (Exception)
             {
