@@ -91,20 +91,20 @@ namespace UsbLogger.Diagnosis
 
                 if (pData[3] == 1) rbtTemperatureUnit2.IsChecked = true; else rbtTemperatureUnit1.IsChecked = true;
 
-                int d1 = pData[4 + 1] * 256 + pData[4];
-                int d2 = pData[6 + 1] * 256 + pData[6];
-                if (d1 > 32767) txtHT.Text = Convert.ToString((d1 - 65536) / 10); else txtHT.Text = Convert.ToString(d1 / 10);
-                if (d2 > 32767) txtLT.Text = Convert.ToString((d2 - 65536) / 10); else txtLT.Text = Convert.ToString(d2 / 10);
+                int highLimit = pData[4 + 1] * 256 + pData[4];
+                int lowLimit = pData[6 + 1] * 256 + pData[6];
+                if (highLimit > 32767) txtHT.Text = Convert.ToString((highLimit - 65536) / 10); else txtHT.Text = Convert.ToString(highLimit / 10);
+                if (lowLimit > 32767) txtLT.Text = Convert.ToString((lowLimit - 65536) / 10); else txtLT.Text = Convert.ToString(lowLimit / 10);
                 txtInterval.Text = Convert.ToString(pData[12 + 1] * 256 + pData[12]);
                 txtDelayTime.Text = Convert.ToString(pData[14]);
 
-                string date0 = Convert.ToString(pData[15] + 1980);
-                string date1 = Convert.ToString(pData[16]);
-                string date2 = Convert.ToString(pData[17]);
-                string date3 = Convert.ToString(pData[18]);
-                string date4 = Convert.ToString(pData[19]);
-                string date5 = Convert.ToString(pData[20]);
-                txtDeviceDateTime.Text = Convert.ToDateTime(date0 + "/" + date1 + "/" + date2 + " " + date3 + ":" + date4 + ":" + date5).ToString("yyyy/MM/dd HH:mm:ss");
+                string year = Convert.ToString(pData[15] + 1980);
+                string month = Convert.ToString(pData[16]);
+                string day = Convert.ToString(pData[17]);
+                string hour = Convert.ToString(pData[18]);
+                string minute = Convert.ToString(pData[19]);
+                string second = Convert.ToString(pData[20]);
+                txtDeviceDateTime.Text = Convert.ToDateTime(year + "/" + month + "/" + day + " " + hour + ":" + minute + ":" + second).ToString("yyyy/MM/dd HH:mm:ss");
                 CloseHandle(hDevice);
             }
             catch (Exception)
@@ -128,7 +128,7 @@ namespace UsbLogger.Diagnosis
 
                 byte[] pData = new byte[20];
                 bool bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x03000000);
-                string strHex2 = BitConverter.ToString(pData).Replace("-", "");
+                string strHex = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
                     CloseHandle(hDevice);
@@ -136,38 +136,38 @@ namespace UsbLogger.Diagnosis
                     return;
                 }
 
-                int d = pData[15] * 256 + pData[14];
+                int rawTemperature = pData[15] * 256 + pData[14];
                 double temperature = 0;
-                if (d > 32767)  temperature = (d - 65536) / 10.0;
-                else temperature = d / 10.0;
+                if (rawTemperature > 32767)  temperature = (rawTemperature - 65536) / 10.0;
+                else temperature = rawTemperature / 10.0;
                 labTemp.Content = String.Concat(temperature) ?? "";
 
 
-                int d2 = pData[18] * 256 + pData[17];
-                labattery.Content = String.Concat(d2 / 1000.0) ?? "";
+                int batteryMillivolts = pData[18] * 256 + pData[17];
+                labattery.Content = String.Concat(batteryMillivolts / 1000.0) ?? "";
 
                 pData = new byte[7];
                  bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x00003a70);
-                strHex2 = BitConverter.ToString(pData).Replace("-", "");
+                strHex = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
                     CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                lab3a.Content = "0x" + strHex2;
+                lab3a.Content = "0x" + strHex;
 
 
                 pData = new byte[16];
                 bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x00003ff0);
-                strHex2 = BitConverter.ToString(pData).Replace("-", "");
+                strHex = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
                     CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                lab3f.Text = "0x" + strHex2;
+                lab3f.Text = "0x" + strHex;
 
                 CloseHandle(hDevice);
 
@@ -194,31 +194,31 @@ namespace UsbLogger.Diagnosis
         {
             try
             {
-                string addr0 = "";
-                addr0 = "00";
-                if (rbInternalFlash.IsChecked == true) addr0 = "01"; else
-                if (rbExternalFlash.IsChecked == true) addr0 = "02";
+                string address = "";
+                address = "00";
+                if (rbInternalFlash.IsChecked == true) address = "01"; else
+                if (rbExternalFlash.IsChecked == true) address = "02";
 
                 if (!Regex.IsMatch(txtAddress.Text.Trim().ToUpper(), "[A-F0-9]{6}"))
                 {
                     MessageBox.Show("Address error!", "Prompt", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-                addr0 = addr0 + txtAddress.Text;
+                address = address + txtAddress.Text;
 
                 int readLength = Convert.ToInt32(txtLength.Text);
 
                 IntPtr hDevice = FindDevice(vendor, product, null);
                 byte[] pData = new byte[readLength];
-                bool bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, BytesToInt(ConvertBytes(addr0)));
-                string strHex2 = BitConverter.ToString(pData).Replace("-", "");
+                bool bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, BytesToInt(ConvertBytes(address)));
+                string strHex = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
                     CloseHandle(hDevice);
                     MessageBox.Show("The connection device failed! Please insert the device into the computer USB interface", "Prompt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                txtRead.Text = "0x" + strHex2;
+                txtRead.Text = "0x" + strHex;
                 CloseHandle(hDevice);
             }
             catch (Exception)
