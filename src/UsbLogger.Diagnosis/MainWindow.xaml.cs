@@ -128,7 +128,6 @@ namespace UsbLogger.Diagnosis
 
                 byte[] pData = new byte[20];
                 bool bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x03000000);
-                string strHex = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
                     CloseHandle(hDevice);
@@ -140,15 +139,15 @@ namespace UsbLogger.Diagnosis
                 double temperature = 0;
                 if (rawTemperature > 32767)  temperature = (rawTemperature - 65536) / 10.0;
                 else temperature = rawTemperature / 10.0;
-                labTemp.Content = String.Concat(temperature) ?? "";
+                labTemp.Content = Convert.ToString(temperature);
 
 
                 int batteryMillivolts = pData[18] * 256 + pData[17];
-                labattery.Content = String.Concat(batteryMillivolts / 1000.0) ?? "";
+                labattery.Content = Convert.ToString(batteryMillivolts / 1000.0);
 
                 pData = new byte[7];
                  bHReturn = SendHReadData(hDevice, 0XE8, pData, pData.Length, 0x00003a70);
-                strHex = BitConverter.ToString(pData).Replace("-", "");
+                string strHex = BitConverter.ToString(pData).Replace("-", "");
                 if (!bHReturn)
                 {
                     CloseHandle(hDevice);
@@ -194,8 +193,7 @@ namespace UsbLogger.Diagnosis
         {
             try
             {
-                string address = "";
-                address = "00";
+                string address = "00";
                 if (rbInternalFlash.IsChecked == true) address = "01"; else
                 if (rbExternalFlash.IsChecked == true) address = "02";
 
